@@ -57,9 +57,8 @@ namespace JaldeNex
 
                 else if (param.ToUpper().StartsWith(("-Server=").ToUpper()) || param.ToUpper().StartsWith("-Ser=".ToUpper()))
                 {
-                    // Only the text between the first and second '=' is kept, so a value that
-                    // itself contains '=' is cut short.
-                    string[] v = param.Split('=');
+                    // The value is everything after the first '=', so it may itself contain '='.
+                    string[] v = param.Split(new[] { '=' }, 2);
                     server = v[1].Trim('\"');
 
                     // Server is normalised to a UNC-style prefix, e.g. "build01" becomes
@@ -70,55 +69,55 @@ namespace JaldeNex
 
                 else if (param.ToUpper().StartsWith(("-Input=").ToUpper()) || param.ToUpper().StartsWith("-I="))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     input = v[1].Trim('\"');
                 }
                 
                 else if (param.ToUpper().StartsWith(("-Output=").ToUpper()) || param.ToUpper().StartsWith("-O="))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     output = v[1].Trim('\"');
                 }
 
                 else if (param.ToUpper().StartsWith(("-Log=").ToUpper()) || param.ToUpper().StartsWith("-L="))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     logPath = v[1].Trim('\"');
                 }
 
                 else if (param.ToUpper().StartsWith(("-ProviderUrl=").ToUpper()) || param.ToUpper().StartsWith("-Pr=".ToUpper()))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     providerUrl = v[1].Trim('\"');
                 }
 
                 else if (param.ToUpper().StartsWith(("-UseManifestForTrust=").ToUpper()) || param.ToUpper().StartsWith("-U=".ToUpper()))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     useManifestForTrust = v[1].Trim('\"');
                 }
 
                 else if (param.ToUpper().StartsWith(("-Publisher=").ToUpper()) || param.ToUpper().StartsWith("-Pu=".ToUpper()))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     publisher = v[1].Trim('\"');
                 }
 
                 else if (param.ToUpper().StartsWith(("-SupportURL=").ToUpper()) || param.ToUpper().StartsWith("-Su=".ToUpper()))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     supportUrl = v[1].Trim('\"');
                 }
 
                 else if (param.ToUpper().StartsWith(("-ApplicationName=").ToUpper()) || param.ToUpper().StartsWith("-A=".ToUpper()))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     applicationName = v[1].Trim('\"');
                 }
 
                 else if (param.ToUpper().StartsWith(("-SetupUrl=").ToUpper()) || param.ToUpper().StartsWith("-Set=".ToUpper()))
                 {
-                    string[] v = param.Split('=');
+                    string[] v = param.Split(new[] { '=' }, 2);
                     setupUrl = v[1].Trim('\"');
                 }
             }
