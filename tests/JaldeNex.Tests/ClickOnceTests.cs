@@ -14,7 +14,7 @@ public class ClickOnceTests(SignServer server)
 
         Assert.Equal(0, Client.Run("ClickOnce", server.Server, "-Input=" + folder, "-O=" + output, "-Pu=Me").Code);
         Assert.NotEqual(File.ReadAllBytes(exe), File.ReadAllBytes(Path.Combine(output, "app.exe")));
-        Assert.Contains("Subject: /CN=JaldeNex test signer", SignServer.Verify(Path.Combine(output, "app.exe")));
+        Assert.Contains(SignServer.Signer, SignServer.Verify(Path.Combine(output, "app.exe")));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(output, "sub", "readme.txt")));
         Assert.Empty(server.Left("clickapp"));
     }

@@ -5,6 +5,7 @@ namespace JaldeNex.Tests;
 /// <summary>stubs/signserver, serving a new root for the tests of one collection.</summary>
 public sealed class SignServer : IDisposable
 {
+    public const string Signer = "Subject: /CN=JaldeNex test signer";
     readonly Process process;
     public readonly string Dir, Server;
 

@@ -3,8 +3,6 @@ namespace JaldeNex.Tests;
 [Collection("share")]
 public class SignTests(SignServer server)
 {
-    const string Signer = "Subject: /CN=JaldeNex test signer";
-
     [Fact]
     public void SignsInPlaceAndToOutput()
     {
@@ -15,11 +13,11 @@ public class SignTests(SignServer server)
 
         Assert.Equal(0, Client.Run("Sign", server.Server, "-Input=" + file, "-Output=" + output).Code);
         Assert.Equal(unsigned, File.ReadAllBytes(file));
-        Assert.Contains(Signer, SignServer.Verify(output));
+        Assert.Contains(SignServer.Signer, SignServer.Verify(output));
 
         Assert.Equal(0, Client.Run("sign", server.Server, "-I=" + file).Code);
         Assert.NotEqual(unsigned, File.ReadAllBytes(file));
-        Assert.Contains(Signer, SignServer.Verify(file));
+        Assert.Contains(SignServer.Signer, SignServer.Verify(file));
         Assert.Empty(server.Left("app.exe"));
     }
 
