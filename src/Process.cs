@@ -125,6 +125,7 @@ namespace JaldeNex
       string serverPathInput = Path.Combine(server, "Input$");
       string serverPathOutput = Path.Combine(server, "Output$");
 
+      inputPath = inputPath.TrimEnd('\\', '/');
       string inputFile = Path.GetFileName(inputPath);
       string serverFileInput = Path.Combine(serverPathInput, Path.GetFileName(inputPath));
       string serverFileOutput = Path.Combine(serverPathOutput, Path.GetFileName(inputPath));

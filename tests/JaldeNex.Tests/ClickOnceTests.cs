@@ -28,21 +28,37 @@ public class ClickOnceTests(SignServer server)
         Assert.Null(SentParam());
     }
 
-    /// <summary>Answers a ClickOnce request on a share of its own; returns the .Param it was sent.</summary>
-    static string? SentParam(params string[] settings)
+    [Fact]
+    public void FolderWithTrailingSeparatorKeepsItsName()
+    {
+        Assert.Equal("Publisher=Me", Request("app/", "-Pu=Me"));
+    }
+
+    static string? SentParam(params string[] settings) => Request("app", settings);
+
+    /// <summary>
+    /// Answers a ClickOnce request for the folder app, given as INPUT, on a share of its own whose Output$
+    /// also holds another job's folder; returns the .Param it was sent.
+    /// </summary>
+    static string? Request(string input, params string[] settings)
     {
         var (dir, serverArgument) = Client.NewRoot();
         Directory.CreateDirectory(Path.Combine(dir, "Input$"));
         Directory.CreateDirectory(Path.Combine(dir, "Output$", "app"));
+        Directory.CreateDirectory(Path.Combine(dir, "Output$", "other"));
         Directory.CreateDirectory(Path.Combine(dir, "app"));
-        var client = Client.Start(["ClickOnce", serverArgument, "-Input=" + Path.Combine(dir, "app"), .. settings]);
+        var client = Client.Start(["ClickOnce", serverArgument, "-Input=" + Path.Combine(dir, input), .. settings]);
 
-        while (!File.Exists(Path.Combine(dir, "Input$", "app.ClickOnce")) && !client.HasExited) Thread.Sleep(50);
+        string? marker;
+        while ((marker = Directory.GetFiles(Path.Combine(dir, "Input$"), "*.ClickOnce").FirstOrDefault()) == null
+            && !client.HasExited) Thread.Sleep(50);
+        Assert.Equal("app.ClickOnce", Path.GetFileName(marker));
         var param = Path.Combine(dir, "Input$", "app.Param");
         var sent = File.Exists(param) ? File.ReadAllText(param) : null;
         File.WriteAllText(Path.Combine(dir, "Output$", "app.Ok"), "");
 
         Assert.Equal(0, Client.Finish(client).Code);
+        Assert.True(Directory.Exists(Path.Combine(dir, "Output$", "other")));
         Directory.Delete(dir, true);
         return sent;
     }
